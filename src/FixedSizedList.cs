@@ -13,7 +13,7 @@ namespace iStatServerService
 		{
 			while (Count > 602)
 			{
-				RemoveRange(601, 1);
+				RemoveAt(Count - 1);
 			}
 		}
 

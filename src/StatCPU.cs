@@ -167,6 +167,10 @@ namespace iStatServerService
 				this.sampleIndexConfig[0].Time = this.sampleIndexConfig[0].NextTime;
 				this.sampleIndexConfig[0].SampleID += 1;
 
+				var processes = Process.GetProcesses();
+				this.processCount = processes.Length;
+				this.threadCount = processes.Sum(p => p.Threads.Count);
+
 				float user = this._cpuUserCounter.NextValue();
 				float priv = this._cpuPrivCounter.NextValue();
 

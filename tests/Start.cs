@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Xml;
+using iStatServerService;
+
+namespace Tests
+{
+	/// <summary>
+	/// Starts the program on a temporary database, as Main does, and reads its replies back.
+	/// </summary>
+	static class Start
+	{
+		public static string NewDatabase()
+		{
+			return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db");
+		}
+
+		public static XmlDocument Ask(Program program, string request)
+		{
+			var reply = new XmlDocument();
+			reply.LoadXml(StringCompression.DecompressString(program.Answer(request)));
+			return reply;
+		}
+
+		public static void Wait(double seconds)
+		{
+			Thread.Sleep(TimeSpan.FromSeconds(seconds));
+		}
+	}
+}
