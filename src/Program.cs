@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Timers;
 using System.Xml;
 
@@ -21,6 +22,9 @@ namespace iStatServerService
 
 			var cpu = new StatCPU();
 			Add("cpu", cpu, cpu.samples);
+
+			var battery = new StatBattery();
+			Add("battery", battery, battery.samples);
 
 			_maintenance.Elapsed += (source, e) => RemoveOldSamples();
 			_maintenance.Start();
@@ -67,7 +71,8 @@ namespace iStatServerService
 
 		public void RemoveOldSamples()
 		{
-			foreach (var stat in _stats)
+			// The battery stat keeps no history tables.
+			foreach (var stat in _stats.Where(stat => !(stat is StatBattery)))
 			{
 				stat.RemoveOldSamples();
 			}

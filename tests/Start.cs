@@ -23,6 +23,23 @@ namespace Tests
 			return reply;
 		}
 
+		/// <summary>
+		/// Writes a file below a folder that stands for /sys, creating its folders.
+		/// </summary>
+		public static void Write(string root, string file, string text)
+		{
+			var path = Path.Combine(root, file);
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			File.WriteAllText(path, text + "\n");
+		}
+
+		public static string NewSysfs()
+		{
+			var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+			Environment.SetEnvironmentVariable("SYSFS_ROOT", root);
+			return root;
+		}
+
 		public static void Wait(double seconds)
 		{
 			Thread.Sleep(TimeSpan.FromSeconds(seconds));
