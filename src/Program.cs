@@ -26,6 +26,12 @@ namespace iStatServerService
 			var battery = new StatBattery();
 			Add("battery", battery, battery.samples);
 
+			// The constructor registers the sensors; only then does a tick record samples.
+			var sensors = new StatSensors();
+			sensors.ready = true;
+			sensors.start();
+			Add("sensors", sensors, sensors.samples);
+
 			_maintenance.Elapsed += (source, e) => RemoveOldSamples();
 			_maintenance.Start();
 		}
