@@ -32,6 +32,14 @@ namespace iStatServerService
 			sensors.start();
 			Add("sensors", sensors, sensors.samples);
 
+			var diskActivity = new StatDiskActivity();
+			diskActivity.start();
+			Add("diskactivity", diskActivity, diskActivity.samples);
+
+			var disks = new StatDisk();
+			disks.start();
+			Add("disks", disks, disks.samples);
+
 			_maintenance.Elapsed += (source, e) => RemoveOldSamples();
 			_maintenance.Start();
 		}
