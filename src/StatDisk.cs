@@ -87,13 +87,16 @@ namespace iStatServerService
           StatDiskItem item = itemForDrive(drive);
           item.exists = true;
           item.UpdateDisk(drive);
+          // Each property asks the file system again; read once, so used plus free is size.
+          long size = drive.TotalSize;
+          long free = drive.TotalFreeSpace;
           item.storage[0].AddSample(new DiskStatQueue
           {
             SampleID = sampleIndexConfig[0].SampleID,
             Time = sampleIndexConfig[0].Time,
-            size = drive.TotalSize,
-            free = drive.TotalFreeSpace,
-            used = drive.TotalSize - drive.TotalFreeSpace
+            size = size,
+            free = free,
+            used = size - free
           });
         }
         _items.RemoveAll(item => !item.exists);
