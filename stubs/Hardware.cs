@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Stubs;
 
 namespace OpenHardwareMonitor.Hardware
 {
@@ -52,7 +53,7 @@ namespace OpenHardwareMonitor.Hardware
 
 		public void Open()
 		{
-			var folder = Path.Combine(Environment.GetEnvironmentVariable("SYSFS_ROOT") ?? "/sys", "class", "hwmon");
+			var folder = Sysfs.Folder("hwmon");
 			if (Directory.Exists(folder))
 			{
 				Hardware = Directory.GetDirectories(folder, "hwmon*").OrderBy(d => d).Select(d => (IHardware)new Chip(d)).ToArray();
@@ -89,10 +90,8 @@ namespace OpenHardwareMonitor.Hardware
 
 		public Chip(string folder)
 		{
-			var name = Path.Combine(folder, "name");
-			Name = File.Exists(name) ? File.ReadAllText(name).Trim() : Path.GetFileName(folder);
+			Name = Sysfs.Read(Path.Combine(folder, "name")) ?? Path.GetFileName(folder);
 			Sensors = Directory.GetFiles(folder, "*_input").OrderBy(f => f).Select(f => HwmonSensor.FromFile(f)).Where(s => s != null).ToArray();
-			Update();
 		}
 
 		public void Update()
@@ -136,7 +135,7 @@ namespace OpenHardwareMonitor.Hardware
 			return new HwmonSensor(file)
 			{
 				SensorType = Types[match.Groups[1].Value],
-				Name = File.Exists(label) ? File.ReadAllText(label).Trim() : match.Value,
+				Name = Sysfs.Read(label) ?? match.Value,
 				Identifier = "/" + Path.GetFileName(Path.GetDirectoryName(file)) + "/" + match.Value
 			};
 		}

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Stubs;
 
 namespace System.Management
 {
@@ -54,7 +55,7 @@ namespace System.Management
 		public List<ManagementObject> Get()
 		{
 			var result = new List<ManagementObject>();
-			var folder = Path.Combine(Environment.GetEnvironmentVariable("SYSFS_ROOT") ?? "/sys", "class", "power_supply");
+			var folder = Sysfs.Folder("power_supply");
 
 			if (!_query.QueryString.EndsWith("Win32_Battery", StringComparison.OrdinalIgnoreCase) || !Directory.Exists(folder))
 			{
@@ -100,8 +101,7 @@ namespace System.Management
 
 		static string Read(string folder, string name)
 		{
-			var file = Path.Combine(folder, name);
-			return File.Exists(file) ? File.ReadAllText(file).Trim() : null;
+			return Sysfs.Read(Path.Combine(folder, name));
 		}
 
 		static double? Number(string folder, string name)
