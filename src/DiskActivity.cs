@@ -193,34 +193,37 @@ namespace iStatServerService
           stat.SetAttribute("session",sessionID.ToString(CultureInfo.InvariantCulture.NumberFormat));
           stat.IsEmpty = false;
           parent.AppendChild(stat);
-          foreach(StatDiskActivityItem diskItem in _items)
+          lock (_lock)
           {
-            if(shouldAddItem(diskItem.name,interval,itemsAdded,keys))
+            foreach(StatDiskActivityItem diskItem in _items)
             {
-              var diskItems = diskItem.storage[interval];
-              var disk = document.CreateElement("item");
-              if(interval == 0)
+              if(shouldAddItem(diskItem.name,interval,itemsAdded,keys))
               {
-                disk.SetAttribute("n",diskItem.name);
+                var diskItems = diskItem.storage[interval];
+                var disk = document.CreateElement("item");
+                if(interval == 0)
+                {
+                  disk.SetAttribute("n",diskItem.name);
+                }
+                disk.SetAttribute("uuid",diskItem.name);
+                disk.IsEmpty = false;
+                stat.AppendChild(disk);
+                int sampleCount = 0;
+                foreach (DiskActivityStatQueue diskItemItem in diskItems.Where(c => c.SampleID > sampleID))
+                {
+                  var diskItemElement = document.CreateElement("s");
+                  diskItemElement.SetAttribute("id",diskItemItem.SampleID.ToString(CultureInfo.InvariantCulture.NumberFormat));
+                  diskItemElement.SetAttribute("r",diskItemItem.read.ToString(CultureInfo.InvariantCulture.NumberFormat));
+                  diskItemElement.SetAttribute("w",diskItemItem.write.ToString(CultureInfo.InvariantCulture.NumberFormat));
+                  diskItemElement.SetAttribute("rIOPS",diskItemItem.readIOPS.ToString(CultureInfo.InvariantCulture.NumberFormat));
+                  diskItemElement.SetAttribute("wIOPS",diskItemItem.writeIOPS.ToString(CultureInfo.InvariantCulture.NumberFormat));
+                  diskItemElement.SetAttribute("time",diskItemItem.Time.ToString(CultureInfo.InvariantCulture.NumberFormat));
+                  diskItemElement.IsEmpty = false;
+                  disk.InsertBefore(diskItemElement,disk.FirstChild);
+                  sampleCount++;
+                }
+                disk.SetAttribute("samples",sampleCount.ToString(CultureInfo.InvariantCulture.NumberFormat));
               }
-              disk.SetAttribute("uuid",diskItem.name);
-              disk.IsEmpty = false;
-              stat.AppendChild(disk);
-              int sampleCount = 0;
-              foreach (DiskActivityStatQueue diskItemItem in diskItems.Where(c => c.SampleID > sampleID))
-              {
-                var diskItemElement = document.CreateElement("s");
-                diskItemElement.SetAttribute("id",diskItemItem.SampleID.ToString(CultureInfo.InvariantCulture.NumberFormat));
-                diskItemElement.SetAttribute("r",diskItemItem.read.ToString(CultureInfo.InvariantCulture.NumberFormat));
-                diskItemElement.SetAttribute("w",diskItemItem.write.ToString(CultureInfo.InvariantCulture.NumberFormat));
-                diskItemElement.SetAttribute("rIOPS",diskItemItem.readIOPS.ToString(CultureInfo.InvariantCulture.NumberFormat));
-                diskItemElement.SetAttribute("wIOPS",diskItemItem.writeIOPS.ToString(CultureInfo.InvariantCulture.NumberFormat));
-                diskItemElement.SetAttribute("time",diskItemItem.Time.ToString(CultureInfo.InvariantCulture.NumberFormat));
-                diskItemElement.IsEmpty = false;
-                disk.InsertBefore(diskItemElement,disk.FirstChild);
-                sampleCount++;
-              }
-              disk.SetAttribute("samples",sampleCount.ToString(CultureInfo.InvariantCulture.NumberFormat));
             }
           }
           interval++;

@@ -90,17 +90,14 @@ namespace iStatServerService
 			this.sessionID = DateTime.Now.Ticks;
 			this.sequence = 0;
 
-			if (this.databaseType == 1)
-			{
-				this.sampleIndex[0] = new FixedSizedList<MultipleSampleIndex>();
-				this.sampleIndex[1] = new FixedSizedList<MultipleSampleIndex>();
-				this.sampleIndex[2] = new FixedSizedList<MultipleSampleIndex>();
-				this.sampleIndex[3] = new FixedSizedList<MultipleSampleIndex>();
-				this.sampleIndex[4] = new FixedSizedList<MultipleSampleIndex>();
-				this.sampleIndex[5] = new FixedSizedList<MultipleSampleIndex>();
-				this.sampleIndex[6] = new FixedSizedList<MultipleSampleIndex>();
-				this.sampleIndex[7] = new FixedSizedList<MultipleSampleIndex>();
-			}
+			this.sampleIndex[0] = new FixedSizedList<MultipleSampleIndex>();
+			this.sampleIndex[1] = new FixedSizedList<MultipleSampleIndex>();
+			this.sampleIndex[2] = new FixedSizedList<MultipleSampleIndex>();
+			this.sampleIndex[3] = new FixedSizedList<MultipleSampleIndex>();
+			this.sampleIndex[4] = new FixedSizedList<MultipleSampleIndex>();
+			this.sampleIndex[5] = new FixedSizedList<MultipleSampleIndex>();
+			this.sampleIndex[6] = new FixedSizedList<MultipleSampleIndex>();
+			this.sampleIndex[7] = new FixedSizedList<MultipleSampleIndex>();
 
 			// Intervals are in seconds of the base clock: 6 s, 144 s, 1008 s (16.8 min), 4320 s
 			// (72 min), 12960 s (3.6 h), 25920 s (7.2 h), 52560 s (14.6 h).

@@ -188,31 +188,34 @@ namespace iStatServerService
 					stat.IsEmpty = false;
 					parent.AppendChild(stat);
 
-					foreach (var item in this._items)
+					lock (this._lock)
 					{
-						if (this.shouldAddItem(item.uuid, i, added, keys))
+						foreach (var item in this._items)
 						{
-							XmlElement itm = document.CreateElement("item");
-
-							// Full readings go only with interval 0; other intervals name the
-							// battery by uuid alone.
-							if (i == 0)
+							if (this.shouldAddItem(item.uuid, i, added, keys))
 							{
-								if (item.name != null)
+								XmlElement itm = document.CreateElement("item");
+
+								// Full readings go only with interval 0; other intervals name the
+								// battery by uuid alone.
+								if (i == 0)
 								{
-									itm.SetAttribute("name", item.name);
+									if (item.name != null)
+									{
+										itm.SetAttribute("name", item.name);
+									}
+
+									itm.SetAttribute("time", item.batteryTime.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
+									itm.SetAttribute("source", item.batterySource.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
+									itm.SetAttribute("state", item.batteryState.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
+									itm.SetAttribute("percentage", item.batteryPercentage.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
 								}
 
-								itm.SetAttribute("time", item.batteryTime.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
-								itm.SetAttribute("source", item.batterySource.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
-								itm.SetAttribute("state", item.batteryState.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
-								itm.SetAttribute("percentage", item.batteryPercentage.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
+								itm.SetAttribute("uuid", item.uuid);
+
+								itm.IsEmpty = false;
+								stat.AppendChild(itm);
 							}
-
-							itm.SetAttribute("uuid", item.uuid);
-
-							itm.IsEmpty = false;
-							stat.AppendChild(itm);
 						}
 					}
 

@@ -68,8 +68,8 @@ namespace iStatServerService
 			}
 
 			// use the firt value
-			this._cpuPrivCounter.NextValue();
-			this._cpuUserCounter.NextValue();
+			this._cpuPrivCounter?.NextValue();
+			this._cpuUserCounter?.NextValue();
 
 			// create new timer
 			this._timer = new System.Timers.Timer(nextInterval());
@@ -171,8 +171,8 @@ namespace iStatServerService
 				this.processCount = processes.Length;
 				this.threadCount = processes.Sum(p => p.Threads.Count);
 
-				float user = this._cpuUserCounter.NextValue();
-				float priv = this._cpuPrivCounter.NextValue();
+				float user = this._cpuUserCounter?.NextValue() ?? 0;
+				float priv = this._cpuPrivCounter?.NextValue() ?? 0;
 
 				var sample = new CpuStat()
 				{
@@ -322,10 +322,10 @@ namespace iStatServerService
 
 		public override void Dispose()
 		{
-			this._cpuPrivCounter.Close();
-			this._cpuPrivCounter.Dispose();
-			this._cpuUserCounter.Close();
-			this._cpuUserCounter.Dispose();
+			this._cpuPrivCounter?.Close();
+			this._cpuPrivCounter?.Dispose();
+			this._cpuUserCounter?.Close();
+			this._cpuUserCounter?.Dispose();
 
 			base.Dispose();
 		}

@@ -188,13 +188,11 @@ namespace iStatServerService
                     Empty = 0
                 };
                 sampleIndex[0].AddSample(index);
+                _items.RemoveAll(item => !item.exists);
 
                 _timer.Interval = nextInterval();
                 _timer.Start();
             }
-
-            // This runs outside the lock and is only reached once ready is set.
-            _items.RemoveAll(item => !item.exists);
 
             foreach (StatSensorItem item in _items)
             {
@@ -268,6 +266,8 @@ namespace iStatServerService
                     item.lowestValue = Database.Instance.convertToDouble(limitReader["low"]);
                     item.highestValue = Database.Instance.convertToDouble(limitReader["high"]);
                 }
+                limitReader.Close();
+                commandLimits.Dispose();
                 // A default row (0, 0) is inserted so that the later update statement has a row to
                 // change.
                 if (!found)
@@ -424,44 +424,47 @@ namespace iStatServerService
                     }
                     samplesNode.IsEmpty = false;
                     parent.AppendChild(samplesNode);
-                    foreach (StatSensorItem item in _items)
+                    lock (_lock)
                     {
-                        if (shouldAddItem(item.uuid, idx, components, keys))
+                        foreach (StatSensorItem item in _items)
                         {
-                            FixedSizedList<SensorStat> queue = item.storage[idx];
-
-
-                            XmlElement typenode = document.CreateElement("item");
-                            // Name, type and limits are sent only with level 0, which keeps the
-                            // history replies smaller.
-                            if (idx == 0)
+                            if (shouldAddItem(item.uuid, idx, components, keys))
                             {
-                                typenode.SetAttribute("low", item.lowestValue.ToString(format));
-                                typenode.SetAttribute("high", item.highestValue.ToString(format));
-                                typenode.SetAttribute("n", item.name);
-                                typenode.SetAttribute("type", item.type.ToString(format));
+                                FixedSizedList<SensorStat> queue = item.storage[idx];
+
+
+                                XmlElement typenode = document.CreateElement("item");
+                                // Name, type and limits are sent only with level 0, which keeps the
+                                // history replies smaller.
+                                if (idx == 0)
+                                {
+                                    typenode.SetAttribute("low", item.lowestValue.ToString(format));
+                                    typenode.SetAttribute("high", item.highestValue.ToString(format));
+                                    typenode.SetAttribute("n", item.name);
+                                    typenode.SetAttribute("type", item.type.ToString(format));
+                                }
+
+                                typenode.SetAttribute("uuid", item.uuid);
+                                typenode.IsEmpty = false;
+
+                                samplesNode.AppendChild(typenode);
+
+                                int samples = 0;
+
+                                foreach (SensorStat sample in queue.Where(c => c.SampleID > sampleID))
+                                {
+                                    XmlElement s = document.CreateElement("s");
+                                    s.SetAttribute("id", sample.SampleID.ToString(format));
+                                    s.SetAttribute("v", sample.Value.ToString(format));
+                                    s.SetAttribute("time", sample.Time.ToString(format));
+                                    s.IsEmpty = false;
+                                    // Each sample is inserted at the front, so the XML lists samples
+                                    // in the reverse of the queue order.
+                                    typenode.InsertBefore(s, typenode.FirstChild);
+                                    samples++;
+                                }
+                                typenode.SetAttribute("samples", samples.ToString(format));
                             }
-
-                            typenode.SetAttribute("uuid", item.uuid);
-                            typenode.IsEmpty = false;
-
-                            samplesNode.AppendChild(typenode);
-
-                            int samples = 0;
-
-                            foreach (SensorStat sample in queue.Where(c => c.SampleID > sampleID))
-                            {
-                                XmlElement s = document.CreateElement("s");
-                                s.SetAttribute("id", sample.SampleID.ToString(format));
-                                s.SetAttribute("v", sample.Value.ToString(format));
-                                s.SetAttribute("time", sample.Time.ToString(format));
-                                s.IsEmpty = false;
-                                // Each sample is inserted at the front, so the XML lists samples
-                                // in the reverse of the queue order.
-                                typenode.InsertBefore(s, typenode.FirstChild);
-                                samples++;
-                            }
-                            typenode.SetAttribute("samples", samples.ToString(format));
                         }
                     }
                     idx++;

@@ -1,3 +1,4 @@
+using System;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
@@ -62,6 +63,48 @@ namespace Tests
 			try
 			{
 				Assert.Equal("/hwmon0/temp1 2 30 60 coretemp Package = ", Items(program).Single());
+			}
+			finally
+			{
+				program.Stop();
+			}
+		}
+
+		[Fact]
+		public void RepliesStayWholeWhileTicksChangeTheSensors()
+		{
+			var sys = Start.NewSysfs();
+			var chip = Path.Combine(sys, "class/hwmon/hwmon1");
+			Action writeChip = () =>
+			{
+				for (int i = 1; i <= 50; i++)
+				{
+					Start.Write(chip, $"temp{i}_input", "45000");
+				}
+			};
+			Start.Write(sys, "class/hwmon/hwmon0/temp1_input", "45000");
+			writeChip();
+
+			var program = new Program(Start.NewDatabase());
+			try
+			{
+				var until = DateTime.UtcNow.AddSeconds(4);
+				while (DateTime.UtcNow < until)
+				{
+					// The second chip's 50 sensors go and come back between ticks, which fall on
+					// whole seconds, so every tick changes the item list.
+					var present = DateTime.UtcNow.AddSeconds(0.5).Second % 2 == 0;
+					if (!present && Directory.Exists(chip))
+					{
+						Directory.Delete(chip, true);
+					}
+					else if (present && !Directory.Exists(chip))
+					{
+						writeChip();
+					}
+
+					Assert.NotEmpty(Start.Ask(program, Request).SelectNodes("/stats/stat/item"));
+				}
 			}
 			finally
 			{
