@@ -134,28 +134,27 @@ namespace iStatServerService
         if (sampleIndexConfig[0].Time >= sampleIndexConfig[index].NextTime)
         {
           double currentTime = (DateTime.UtcNow - Database.Instance.Time1970).TotalSeconds;
-          double tenMinutesAgo = currentTime - (602 * sampleIndexConfig[index].Interval);
+          double oldest = currentTime - (602 * sampleIndexConfig[index].Interval);
           while (sampleIndexConfig[index].NextTime < currentTime)
           {
             sampleIndexConfig[index].SampleID = sampleIndexConfig[index].SampleID + 1;
             sampleIndexConfig[index].Time = sampleIndexConfig[index].NextTime;
             sampleIndexConfig[index].NextTime = sampleIndexConfig[index].NextTime + sampleIndexConfig[index].Interval;
-            if (sampleIndexConfig[index].Time >= tenMinutesAgo)
+            if (sampleIndexConfig[index].Time >= oldest)
             {
-              string tableItemIndex = databasePrefix + Database.Instance.tableAtIndex(index);
-              SQLiteCommand insertSampleIndexCommand = new SQLiteCommand("insert into "+tableItemIndex+"_id (sample, time, empty) values(@sample, @time, @empty)", Database.Instance.connection);
+              string table = databasePrefix + Database.Instance.tableAtIndex(index);
+              SQLiteCommand insertSampleIndexCommand = new SQLiteCommand("insert into "+table+"_id (sample, time, empty) values(@sample, @time, @empty)", Database.Instance.connection);
               insertSampleIndexCommand.Parameters.AddWithValue("@sample", sampleIndexConfig[index].SampleID);
               insertSampleIndexCommand.Parameters.AddWithValue("@time", sampleIndexConfig[index].Time);
               insertSampleIndexCommand.Parameters.AddWithValue("@empty", 0);
               Database.Instance.AddToQueue(insertSampleIndexCommand);
-              string tableItemPrefix = databasePrefix + Database.Instance.tableAtIndex(index);
               foreach (StatDiskActivityItem item in _items)
               {
                 DiskActivityStatQueue value = item.HistoryItemAtIndex(index,sampleIndexConfig);
                 if(value.Empty != 1)
                 {
                   item.storage[index].AddSample(value);
-                  SQLiteCommand insertCommand = new SQLiteCommand("insert into "+tableItemPrefix+" (sample, time, read, write, readIOPS, writeIOPS, uuid, empty) values(@sample, @time, @read, @write, @readIOPS, @writeIOPS, @uuid, 0)", Database.Instance.connection);
+                  SQLiteCommand insertCommand = new SQLiteCommand("insert into "+table+" (sample, time, read, write, readIOPS, writeIOPS, uuid, empty) values(@sample, @time, @read, @write, @readIOPS, @writeIOPS, @uuid, 0)", Database.Instance.connection);
                   insertCommand.Parameters.AddWithValue("@sample", value.SampleID);
                   insertCommand.Parameters.AddWithValue("@time", value.Time);
                   insertCommand.Parameters.AddWithValue("@read", value.read);

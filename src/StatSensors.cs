@@ -342,17 +342,15 @@ namespace iStatServerService
                             continue;
                         }
 
-                        string stable = Database.Instance.tableAtIndex(i);
+                        string table = databasePrefix + Database.Instance.tableAtIndex(i);
 
                         var commandBase = new SQLiteCommand(
-                            "insert into " + databasePrefix + stable +
+                            "insert into " + table +
                             "_id (sample, time, empty) values(@sample, @time, @empty)", Database.Instance.connection);
                         commandBase.Parameters.AddWithValue("@sample", sampleIndexConfig[i].SampleID);
                         commandBase.Parameters.AddWithValue("@time", sampleIndexConfig[i].Time);
                         commandBase.Parameters.AddWithValue("@empty", 0);
                         Database.Instance.AddToQueue(commandBase);
-
-                        string table = databasePrefix + Database.Instance.tableAtIndex(i);
 
                         foreach (StatSensorItem item in _items)
                         {
