@@ -167,7 +167,7 @@ namespace iStatServerService
 			var added = new List<string>();
 			foreach (XmlNode child in request.ChildNodes)
 			{
-				string[] sampleID = child.Attributes["samples"].Value.Split('|');
+				string[] sampleIDs = child.Attributes["samples"].Value.Split('|');
 
 				// key is optional
 				string[] keys = null;
@@ -177,9 +177,9 @@ namespace iStatServerService
 				}
 
 				int i = 0;
-				foreach (string sampleIDString in sampleID)
+				foreach (string sampleIDString in sampleIDs)
 				{
-					long sampleIDLong = Int64.Parse(sampleIDString, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
+					long sampleID = Int64.Parse(sampleIDString, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
 
 					XmlElement stat = document.CreateElement("stat");
 					stat.SetAttribute("type", "battery");

@@ -385,7 +385,7 @@ namespace iStatServerService
         public void samples(XmlNode request, XmlDocument document, XmlElement parent)
         {
 
-            var components = new List<string>();
+            var added = new List<string>();
             NumberFormatInfo format = CultureInfo.InvariantCulture.NumberFormat;
 
             foreach (XmlNode req in request.ChildNodes)
@@ -426,26 +426,26 @@ namespace iStatServerService
                     {
                         foreach (StatSensorItem item in _items)
                         {
-                            if (shouldAddItem(item.uuid, idx, components, keys))
+                            if (shouldAddItem(item.uuid, idx, added, keys))
                             {
                                 FixedSizedList<SensorStat> queue = item.storage[idx];
 
 
-                                XmlElement typenode = document.CreateElement("item");
+                                XmlElement itemNode = document.CreateElement("item");
                                 // Name, type and limits are sent only with level 0, which keeps the
                                 // history replies smaller.
                                 if (idx == 0)
                                 {
-                                    typenode.SetAttribute("low", item.lowestValue.ToString(format));
-                                    typenode.SetAttribute("high", item.highestValue.ToString(format));
-                                    typenode.SetAttribute("n", item.name);
-                                    typenode.SetAttribute("type", item.type.ToString(format));
+                                    itemNode.SetAttribute("low", item.lowestValue.ToString(format));
+                                    itemNode.SetAttribute("high", item.highestValue.ToString(format));
+                                    itemNode.SetAttribute("n", item.name);
+                                    itemNode.SetAttribute("type", item.type.ToString(format));
                                 }
 
-                                typenode.SetAttribute("uuid", item.uuid);
-                                typenode.IsEmpty = false;
+                                itemNode.SetAttribute("uuid", item.uuid);
+                                itemNode.IsEmpty = false;
 
-                                samplesNode.AppendChild(typenode);
+                                samplesNode.AppendChild(itemNode);
 
                                 int samples = 0;
 
@@ -458,10 +458,10 @@ namespace iStatServerService
                                     s.IsEmpty = false;
                                     // Each sample is inserted at the front, so the XML lists samples
                                     // in the reverse of the queue order.
-                                    typenode.InsertBefore(s, typenode.FirstChild);
+                                    itemNode.InsertBefore(s, itemNode.FirstChild);
                                     samples++;
                                 }
-                                typenode.SetAttribute("samples", samples.ToString(format));
+                                itemNode.SetAttribute("samples", samples.ToString(format));
                             }
                         }
                     }
