@@ -67,7 +67,7 @@ namespace iStatServerService
 					};
 			}
 
-			// use the firt value
+			// use the first value
 			this._cpuPrivCounter?.NextValue();
 			this._cpuUserCounter?.NextValue();
 

@@ -69,7 +69,7 @@ namespace iStatServerService
         /// Restores one history row for level index so that the next sample ID and the next due
         /// time continue from the last stored row. It always returns 0.
         /// </summary>
-        public new int processDatabaseRow(SQLiteDataReader reader, int index)
+        public int processDatabaseRow(SQLiteDataReader reader, int index)
         {
             var stat = new MultipleSampleIndex
             {
